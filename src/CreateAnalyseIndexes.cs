@@ -73,23 +73,23 @@ namespace rentaTix
             if (localIndexes.Any(x => x.TableName.ToLower() == TableName.ToLower() && x.IndexName.ToLower() == IndexName.ToLower() && x.DatabaseName.ToLower() == DatabaseName.ToLower() && (!HasAllColumns(x.Columns.ToList()))))
             {
                 GroupedIndex localIndex = localIndexes.Where(x => x.Database == Database).First(x => x.DatabaseName.ToLower() == DatabaseName.ToLower() && x.IndexName.ToLower() == IndexName.ToLower());
-                if (!HasAllColumns(Columns.ToList()))
+                if (!HasAllColumns(localIndex.Columns.ToList()))
                 {
                     if (localIndex.DropIndex(localIndex.IndexName, localIndex.TableName, connection))
                     {
                         result = CheckIndexResult.IndexReCreated;
+                        localIndexes.Remove(localIndex);
                     }
                     else
                     {
-                        // A drop that runs without error but affects no rows still aborts the
-                        // whole check.
+                        // A drop that reports zero affected rows aborts the whole check.
                         throw new IndexException("Der Index '" + localIndex.IndexName + "' konnte nicht entfernt werden", null, IndexException.ErrorType.IndexCantBeCreated);
                     }
                 }
             }
 
-            // Creation runs only when no index with this name exists on the table, which includes
-            // an index dropped just above.
+            // Creation runs only when no index with this name exists on the table. An index dropped
+            // just above no longer counts, so it is created again.
             if (!localIndexes.Any(x => x.TableName.ToLower() == TableName.ToLower() && x.IndexName.ToLower() == IndexName.ToLower() && x.DatabaseName.ToLower() == DatabaseName.ToLower()))
             {
                 using (SqlCommand cmd = new SqlCommand(createIndexScript, connection))
@@ -100,7 +100,7 @@ namespace rentaTix
                         {
                             result = CheckIndexResult.IndexCreationFailed;
                         }
-                        else
+                        else if (result != CheckIndexResult.IndexReCreated)
                         {
                             result = CheckIndexResult.IndexCreated;
                         }
@@ -147,7 +147,8 @@ namespace rentaTix
             SqlCommand cmd = new SqlCommand("DROP INDEX " + QuoteIdentifier(indexName) + " ON dbo." + QuoteIdentifier(tableName), connection);
             try
             {
-                return cmd.ExecuteNonQuery() > 0;
+                // SQL Server sends no row count for DROP INDEX, so ExecuteNonQuery gives -1.
+                return cmd.ExecuteNonQuery() != 0;
             }
             catch (Exception ex)
             {

@@ -52,6 +52,24 @@ namespace rentaTix.Tests
         }
 
         [Fact]
+        public void ReferenceIndexWithOtherColumnsIsRecreated()
+        {
+            using (var server = new TestServer())
+            {
+                server.CreateDatabases();
+                server.Execute("WorkM012", "CREATE TABLE Artikel (Nr int, Bezeichnung nvarchar(100), Preis int)");
+                server.Execute("WorkM012", "CREATE INDEX IX_Artikel_Bezeichnung ON Artikel (Bezeichnung, Preis)");
+                server.WriteReferenceIndexes(Reference(DbName.WorkM001, "Artikel", "IX_Artikel_Bezeichnung", "Bezeichnung"));
+
+                IndexOptimizeResult mandant = IndexManager.OptimusPrime(server.GetConnectionString(), true, false).Item1[2];
+
+                Assert.Equal(new[] { 1, 0, 0 }, new[] { mandant.IndexexRecreated, mandant.IndexesCreated, mandant.IndexesOk });
+                Assert.Equal(new[] { "Bezeichnung" }, GetLocalColumns(server, "WorkM012", "IX_Artikel_Bezeichnung"));
+                Assert.Empty(server.Errors);
+            }
+        }
+
+        [Fact]
         public void SuggestedIndexIsCreatedOnce()
         {
             using (var server = new TestServer())
@@ -72,14 +90,16 @@ namespace rentaTix.Tests
         }
 
         [Fact]
-        public void SuggestionsWithoutRightsGiveAWarning()
+        public void LoginWithoutRightsGetsAccessErrorsAndAWarning()
         {
             using (var server = new TestServer())
             {
                 server.CreateDatabases();
+                server.WriteReferenceIndexes(Reference(DbName.Work, "Mandanten", "IX_Mandanten_Name", "Name"));
 
-                var result = IndexManager.OptimusPrime(server.GetConnectionString("buchhaltung"), false, true);
+                var result = IndexManager.OptimusPrime(server.GetConnectionString("buchhaltung"), true, true);
 
+                Assert.Equal(1, result.Item1[0].IndexCreateAccessError);
                 Assert.True(result.Item2.HasAccessError);
                 Assert.Contains(server.Infos, x => x.Level == EventHandler.OperationStartedEventArgs.MessageLevelType.Warning);
                 Assert.Empty(server.Errors);
