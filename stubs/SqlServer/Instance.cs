@@ -51,13 +51,12 @@ namespace SqlServerStub
             }
         }
 
+        /// <summary>
+        /// Opening a file that is not there creates it empty.
+        /// </summary>
         public void Create(string name)
         {
-            using (SqliteConnection connection = Open(name))
-            {
-                // SQLite writes the file only when something is stored.
-                new SqliteCommand("PRAGMA user_version = 1", connection).ExecuteNonQuery();
-            }
+            Open(name).Dispose();
         }
 
         /// <summary>

@@ -223,8 +223,9 @@ namespace SqlServerStub
                 if (isRpc)
                 {
                     ushort nameLength = reader.ReadUInt16();
-                    string procedure = nameLength == 0xFFFF ? "sp_executesql" + (reader.ReadUInt16() == 10 ? "" : "?") : Encoding.Unicode.GetString(reader.ReadBytes(nameLength * 2));
-                    if (!string.Equals(procedure, "sp_executesql", StringComparison.OrdinalIgnoreCase))
+                    // A known procedure comes as its id; sp_executesql's is 10.
+                    string procedure = nameLength == 0xFFFF ? "Id " + reader.ReadUInt16() : Encoding.Unicode.GetString(reader.ReadBytes(nameLength * 2));
+                    if (procedure != "Id 10" && !string.Equals(procedure, "sp_executesql", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new SqlError(2812, "Could not find stored procedure '" + procedure + "'.");
                     }

@@ -167,9 +167,10 @@ namespace SqlServerStub
                 {
                     throw NoObject(table);
                 }
-                if (GetIndexTable(target, indexName) != null)
+                string owner = GetIndexTable(target, indexName);
+                if (owner != null)
                 {
-                    throw new SqlError(1913, "The operation failed because an index or statistics with name '" + indexName + "' already exists on table 'dbo." + GetIndexTable(target, indexName) + "'.");
+                    throw new SqlError(1913, "The operation failed because an index or statistics with name '" + indexName + "' already exists on table 'dbo." + owner + "'.");
                 }
                 foreach (string column in keyColumns.Concat(includedColumns).Where(x => !columns.ContainsKey(x)))
                 {
