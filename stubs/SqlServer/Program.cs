@@ -144,9 +144,10 @@ namespace SqlServerStub
                         }
                     }
                 }
-                catch (Exception ex) when (ex is IOException || ex is EndOfStreamException)
+                catch (Exception)
                 {
-                    // The client went away.
+                    // The client went away or sent what this stand-in does not read: only this
+                    // connection ends.
                 }
             }
         }

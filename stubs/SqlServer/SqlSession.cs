@@ -115,7 +115,25 @@ namespace SqlServerStub
 
         public Result Execute(string sql, IDictionary<string, object> parameters)
         {
-            sql = sql.Trim().TrimEnd(';').Trim();
+            try
+            {
+                return ExecuteStatement(sql.Trim().TrimEnd(';').Trim(), parameters);
+            }
+            catch (SqliteException ex)
+            {
+                Match match = Regex.Match(ex.Message, @"no such (table|column): ([\w.]+)");
+                if (!match.Success)
+                {
+                    throw new SqlError(50000, ex.Message);
+                }
+                throw match.Groups[1].Value == "table"
+                    ? new SqlError(208, "Invalid object name '" + match.Groups[2].Value + "'.")
+                    : new SqlError(207, "Invalid column name '" + match.Groups[2].Value + "'.");
+            }
+        }
+
+        private Result ExecuteStatement(string sql, IDictionary<string, object> parameters)
+        {
             Match match;
             if ((match = Regex.Match(sql, "^use\\s+(" + Id + ")$", Options)).Success)
             {
@@ -237,48 +255,34 @@ namespace SqlServerStub
             }
 
             var result = new Result();
-            try
+            using (SqliteDataReader reader = Command(connection, text, parameters).ExecuteReader())
             {
-                using (SqliteDataReader reader = Command(connection, text, parameters).ExecuteReader())
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    for (int i = 0; i < reader.FieldCount; i++)
-                    {
-                        result.Columns.Add(reader.GetName(i));
-                    }
-                    while (reader.Read())
-                    {
-                        var row = new object[reader.FieldCount];
-                        reader.GetValues(row);
-                        if (row.Any(x => x is string value && value.Length > 4000))
-                        {
-                            throw new SqlError(50000, "A value holds more than 4000 characters, more than this stand-in sends.");
-                        }
-                        result.Rows.Add(row);
-                    }
-                    if (reader.FieldCount > 0)
-                    {
-                        result.Count = result.Rows.Count;
-                    }
-                    else if (Regex.IsMatch(text, @"^(insert|update|delete)\b", Options))
-                    {
-                        result.Count = reader.RecordsAffected;
-                    }
+                    result.Columns.Add(reader.GetName(i));
                 }
-                if (!readsCatalog && Regex.IsMatch(text, @"^(select|update|delete)\b.*\bwhere\b", Options))
+                while (reader.Read())
                 {
-                    RecordMissingIndexes(text, parameters);
+                    var row = new object[reader.FieldCount];
+                    reader.GetValues(row);
+                    if (row.Any(x => x is string value && value.Length > 4000))
+                    {
+                        throw new SqlError(50000, "A value holds more than 4000 characters, more than this stand-in sends.");
+                    }
+                    result.Rows.Add(row);
+                }
+                if (reader.FieldCount > 0)
+                {
+                    result.Count = result.Rows.Count;
+                }
+                else if (Regex.IsMatch(text, @"^(insert|update|delete)\b", Options))
+                {
+                    result.Count = reader.RecordsAffected;
                 }
             }
-            catch (SqliteException ex)
+            if (!readsCatalog && Regex.IsMatch(text, @"^(select|update|delete)\b.*\bwhere\b", Options))
             {
-                Match match = Regex.Match(ex.Message, @"no such (table|column): ([\w.]+)");
-                if (!match.Success)
-                {
-                    throw new SqlError(50000, ex.Message);
-                }
-                throw match.Groups[1].Value == "table"
-                    ? new SqlError(208, "Invalid object name '" + match.Groups[2].Value + "'.")
-                    : new SqlError(207, "Invalid column name '" + match.Groups[2].Value + "'.");
+                RecordMissingIndexes(text, parameters);
             }
             return result;
         }
