@@ -173,14 +173,7 @@ namespace SqlServerStub
             string found = instance.FindDatabase(database) ?? throw new SqlError(911, "Database '" + database + "' does not exist. Make sure that the name is entered correctly.");
             using (SqliteConnection target = instance.Open(found))
             {
-                var columns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                using (SqliteDataReader reader = Command(target, "SELECT name, type FROM pragma_table_info(@t)", new Dictionary<string, object>() { { "@t", table } }).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        columns[reader.GetString(0)] = reader.GetString(1).ToLowerInvariant();
-                    }
-                }
+                Dictionary<string, string> columns = GetColumns(target, table);
                 if (columns.Count == 0)
                 {
                     throw NoObject(table);
@@ -219,6 +212,23 @@ namespace SqlServerStub
             Command(connection, "DROP INDEX " + Quote(indexName)).ExecuteNonQuery();
             DropMissingIndexes(Database, table);
             return new Result();
+        }
+
+        /// <summary>
+        /// The table's columns with their declared types in lower case; none where the table is
+        /// missing. Names compare ignoring case.
+        /// </summary>
+        private static Dictionary<string, string> GetColumns(SqliteConnection target, string table)
+        {
+            var columns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            using (SqliteDataReader reader = Command(target, "SELECT name, type FROM pragma_table_info(@t)", new Dictionary<string, object>() { { "@t", table } }).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    columns[reader.GetString(0)] = reader.GetString(1).ToLowerInvariant();
+                }
+            }
+            return columns;
         }
 
         private static SqlError NoObject(string table)
@@ -418,20 +428,12 @@ namespace SqlServerStub
                 {
                     continue;
                 }
-                var columns = new List<string>();
-                using (SqliteDataReader reader = Command(connection, "SELECT name FROM pragma_table_info(@t)", new Dictionary<string, object>() { { "@t", table } }).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        columns.Add(reader.GetString(0));
-                    }
-                }
-
+                Dictionary<string, string> columns = GetColumns(connection, table);
                 var equality = new List<string>();
                 var inequality = new List<string>();
                 foreach (Match comparison in comparisons)
                 {
-                    string column = columns.FirstOrDefault(x => string.Equals(x, Unquote(comparison.Groups[1].Value), StringComparison.OrdinalIgnoreCase));
+                    string column = columns.Keys.FirstOrDefault(x => string.Equals(x, Unquote(comparison.Groups[1].Value), StringComparison.OrdinalIgnoreCase));
                     List<string> list = comparison.Groups[2].Value == "=" ? equality : inequality;
                     if (column != null && !list.Contains(column))
                     {
