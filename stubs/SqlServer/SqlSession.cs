@@ -1,7 +1,8 @@
 // Part of the SQL Server stand-in (see Program.cs): one login's session. It runs T-SQL statements
 // on the SQLite file of its current database, rewriting what SQLite lacks (T-SQL's TOP and
 // "alias = expression", the catalog views) and answering use, CREATE DATABASE, CREATE INDEX and
-// DROP INDEX itself with SQL Server's error numbers. Index names are unique per database here.
+// DROP INDEX itself with SQL Server's error numbers. SQLite keeps an index as "table.index", so that
+// as in SQL Server its name is unique per table.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,7 +49,7 @@ namespace SqlServerStub
             { "INFORMATION_SCHEMA.TABLES", "SELECT DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%'" },
             { "sys.tables", "SELECT name, name AS object_id, 0 AS is_ms_shipped FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'" },
             { "sys.columns", "SELECT t.name AS object_id, c.cid + 1 AS column_id, c.name AS name FROM sqlite_master t, pragma_table_info(t.name) c WHERE t.type = 'table'" },
-            { "sys.indexes", "SELECT t.name AS object_id, i.name AS name, i.seq + 2 AS index_id, i.\"unique\" AS is_unique, i.origin = 'pk' AS is_primary_key, i.origin = 'u' AS is_unique_constraint, 'NONCLUSTERED' AS type_desc FROM sqlite_master t, pragma_index_list(t.name) i WHERE t.type = 'table'" },
+            { "sys.indexes", "SELECT t.name AS object_id, substr(i.name, length(t.name) + 2) AS name, i.seq + 2 AS index_id, i.\"unique\" AS is_unique, i.origin = 'pk' AS is_primary_key, i.origin = 'u' AS is_unique_constraint, 'NONCLUSTERED' AS type_desc FROM sqlite_master t, pragma_index_list(t.name) i WHERE t.type = 'table'" },
             { "sys.index_columns", "SELECT t.name AS object_id, i.seq + 2 AS index_id, k.seqno + 1 AS index_column_id, k.cid + 1 AS column_id FROM sqlite_master t, pragma_index_list(t.name) i, pragma_index_info(i.name) k WHERE t.type = 'table'" },
             { "sys.dm_db_missing_index_details", "SELECT * FROM temp.missing_index_details" }
         };
@@ -178,10 +179,9 @@ namespace SqlServerStub
                 {
                     throw NoObject(table);
                 }
-                string owner = GetIndexTable(target, indexName);
-                if (owner != null)
+                if (IndexExists(target, table, indexName))
                 {
-                    throw new SqlError(1913, "The operation failed because an index or statistics with name '" + indexName + "' already exists on table 'dbo." + owner + "'.");
+                    throw new SqlError(1913, "The operation failed because an index or statistics with name '" + indexName + "' already exists on table 'dbo." + table + "'.");
                 }
                 foreach (string column in keyColumns.Concat(includedColumns).Where(x => !columns.ContainsKey(x)))
                 {
@@ -193,7 +193,7 @@ namespace SqlServerStub
                 }
 
                 // The included columns are kept as trailing key columns.
-                Command(target, "CREATE INDEX " + Quote(indexName) + " ON " + Quote(table) + " (" + string.Join(", ", keyColumns.Concat(includedColumns).Select(Quote)) + ")").ExecuteNonQuery();
+                Command(target, "CREATE INDEX " + Quote(table + "." + indexName) + " ON " + Quote(table) + " (" + string.Join(", ", keyColumns.Concat(includedColumns).Select(Quote)) + ")").ExecuteNonQuery();
                 DropMissingIndexes(found, table);
             }
             return new Result();
@@ -205,11 +205,11 @@ namespace SqlServerStub
             {
                 throw NoObject(table);
             }
-            if (!string.Equals(GetIndexTable(connection, indexName), table, StringComparison.OrdinalIgnoreCase))
+            if (!IndexExists(connection, table, indexName))
             {
                 throw new SqlError(3701, "Cannot drop the index '" + table + "." + indexName + "', because it does not exist or you do not have permission.");
             }
-            Command(connection, "DROP INDEX " + Quote(indexName)).ExecuteNonQuery();
+            Command(connection, "DROP INDEX " + Quote(table + "." + indexName)).ExecuteNonQuery();
             DropMissingIndexes(Database, table);
             return new Result();
         }
@@ -236,9 +236,9 @@ namespace SqlServerStub
             return new SqlError(1088, "Cannot find the object \"" + table + "\" because it does not exist or you do not have permissions.");
         }
 
-        private static string GetIndexTable(SqliteConnection target, string indexName)
+        private static bool IndexExists(SqliteConnection target, string table, string indexName)
         {
-            return (string)Command(target, "SELECT tbl_name FROM sqlite_master WHERE type = 'index' AND name = @i COLLATE NOCASE", new Dictionary<string, object>() { { "@i", indexName } }).ExecuteScalar();
+            return Command(target, "SELECT name FROM sqlite_master WHERE type = 'index' AND name = @i COLLATE NOCASE", new Dictionary<string, object>() { { "@i", table + "." + indexName } }).ExecuteScalar() != null;
         }
 
         /// <summary>
