@@ -72,7 +72,7 @@ namespace rentaTix
             // dropped so that it can be created again below.
             if (localIndexes.Any(x => x.TableName.ToLower() == TableName.ToLower() && x.IndexName.ToLower() == IndexName.ToLower() && x.DatabaseName.ToLower() == DatabaseName.ToLower() && (!HasAllColumns(x.Columns.ToList()))))
             {
-                GroupedIndex localIndex = localIndexes.Where(x => x.Database == Database).First(x => x.DatabaseName.ToLower() == DatabaseName.ToLower() && x.IndexName.ToLower() == IndexName.ToLower());
+                GroupedIndex localIndex = localIndexes.Where(x => x.Database == Database).First(x => x.TableName.ToLower() == TableName.ToLower() && x.DatabaseName.ToLower() == DatabaseName.ToLower() && x.IndexName.ToLower() == IndexName.ToLower());
                 if (!HasAllColumns(localIndex.Columns.ToList()))
                 {
                     if (localIndex.DropIndex(localIndex.IndexName, localIndex.TableName, connection))
@@ -83,7 +83,7 @@ namespace rentaTix
                     else
                     {
                         // A drop that reports zero affected rows aborts the whole check.
-                        throw new IndexException("Der Index '" + localIndex.IndexName + "' konnte nicht entfernt werden", null, IndexException.ErrorType.IndexCantBeCreated);
+                        throw new IndexException("Der Index '" + localIndex.IndexName + "' konnte nicht entfernt werden", null, IndexException.ErrorType.IndexCantBeDropped);
                     }
                 }
             }
@@ -108,11 +108,12 @@ namespace rentaTix
                     catch (SqlException ex)
                     {
                         // These error numbers end in a result value rather than an exception.
-                        // Timeout and deadlock count as a failed creation, and 1088 counts as an
-                        // access error.
+                        // Timeout, deadlock and a column type that cannot be a key count as a
+                        // failed creation, and 1088 counts as an access error.
                         const int timeout = -2;
                         const int cancel = 1088;
-                        const int deadlock = 1919;
+                        const int deadlock = 1205;
+                        const int invalidKeyColumn = 1919;
 
                         if (ex.Number == timeout)
                         {
@@ -122,7 +123,7 @@ namespace rentaTix
                         {
                             result = CheckIndexResult.AccessError;
                         }
-                        else if (ex.Number == deadlock)
+                        else if (ex.Number == deadlock || ex.Number == invalidKeyColumn)
                         {
                             result = CheckIndexResult.IndexCreationFailed;
                         }
@@ -144,15 +145,17 @@ namespace rentaTix
         /// </summary>
         private bool DropIndex(string indexName, string tableName, SqlConnection connection)
         {
-            SqlCommand cmd = new SqlCommand("DROP INDEX " + QuoteIdentifier(indexName) + " ON dbo." + QuoteIdentifier(tableName), connection);
-            try
+            using (SqlCommand cmd = new SqlCommand("DROP INDEX " + QuoteIdentifier(indexName) + " ON dbo." + QuoteIdentifier(tableName), connection))
             {
-                // SQL Server sends no row count for DROP INDEX, so ExecuteNonQuery gives -1.
-                return cmd.ExecuteNonQuery() != 0;
-            }
-            catch (Exception ex)
-            {
-                throw new IndexException("Der Index '" + indexName + "' konnte nicht entfernt werden", ex, IndexException.ErrorType.IndexCantBeCreated);
+                try
+                {
+                    // SQL Server sends no row count for DROP INDEX, so ExecuteNonQuery gives -1.
+                    return cmd.ExecuteNonQuery() != 0;
+                }
+                catch (Exception ex)
+                {
+                    throw new IndexException("Der Index '" + indexName + "' konnte nicht entfernt werden", ex, IndexException.ErrorType.IndexCantBeDropped);
+                }
             }
         }
 

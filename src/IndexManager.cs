@@ -75,7 +75,10 @@ namespace rentaTix
             try
             {
                 OperationStarted?.Invoke(null, new OperationStartedEventArgs("Lokale Index-Liste wird geladen", OperationStartedEventArgs.MessageLevelType.Info));
-                RawLocalIndexes = ReadLocalIndexes(CreateConnection(connectionString, "Work"));
+                using (SqlConnection connection = CreateConnection(connectionString, "Work"))
+                {
+                    RawLocalIndexes = ReadLocalIndexes(connection);
+                }
                 OperationCompleted?.Invoke(null, new OperationCompletedEventArgs(true));
                 Info?.Invoke(null, new InfoEventArgs("Aktuell vorhandene DB-Indexe: " + RawLocalIndexes.Count, OperationStartedEventArgs.MessageLevelType.Info));
             }
@@ -140,9 +143,7 @@ namespace rentaTix
                 {
                     Kundennr = ReadKundennummer(connection),
                     AccessError = checkAnalyticIndexesResult != null && checkAnalyticIndexesResult.HasAccessError,
-                    FehlerHafteIndexErzeugungen = checkDefaultIndexesResult != null
-                        ? checkDefaultIndexesResult.Sum(x => x.IndexCreationsFailed) + (checkAnalyticIndexesResult?.ErrorIndexes.Count ?? 0)
-                        : 0,
+                    FehlerHafteIndexErzeugungen = (checkDefaultIndexesResult?.Sum(x => x.IndexCreationsFailed) ?? 0) + (checkAnalyticIndexesResult?.ErrorIndexes.Count ?? 0),
                     IndexeAusMusterErzeugt = checkDefaultIndexesResult != null
                         ? checkDefaultIndexesResult.Sum(x => x.IndexesCreated)
                         : 0,
@@ -183,6 +184,7 @@ namespace rentaTix
         private static void LoadTableInfos(string connectionString)
         {
             tables = new List<TableInfo>();
+            OperationStarted?.Invoke(null, new OperationStartedEventArgs("Tabellen-Informationen werden geladen", OperationStartedEventArgs.MessageLevelType.Info));
 
             try
             {
@@ -205,8 +207,7 @@ namespace rentaTix
                 _hasError = true;
             }
 
-            OperationStarted?.Invoke(null, new OperationStartedEventArgs("Tabellen-Informationen werden geladen", OperationStartedEventArgs.MessageLevelType.Info));
-            OperationCompleted?.Invoke(null, new OperationCompletedEventArgs(true));
+            OperationCompleted?.Invoke(null, new OperationCompletedEventArgs(!_hasError));
         }
 
         /// <summary>
@@ -388,16 +389,17 @@ namespace rentaTix
                 dbName = ALNOVIOWebService.DbName.WorkM001;
             }
 
-            // Rows are grouped by index name alone. Table name and type come from the first row of
-            // each group, and the columns keep the query's order.
+            // Rows are grouped by table and index name, as an index name is unique only per table.
+            // The type comes from the first row of each group, and the columns keep the query's
+            // order.
             return rawIndexes
-                .GroupBy(n => new { n.IndexName })
+                .GroupBy(n => new { n.TableName, n.IndexName })
                 .Select(g => new
                 {
                     g.Key,
                     Columns = g.Select(x => x.ColumnName).ToList(),
                     IndexName = g.First().IndexName,
-                    Clustered = g.First().TypeDesc == "NONCLUSTERED",
+                    Clustered = g.First().TypeDesc == "CLUSTERED",
                     TableName = g.First().TableName
                 })
                 .Select(n => new GroupedIndex()

@@ -13,11 +13,11 @@ namespace rentaTix.Tests
             return new ALNOVIOWebService.GroupedIndex() { Database = database, TableName = table, IndexName = name, Columns = columns };
         }
 
-        private static string[] GetLocalColumns(TestServer server, string database, string indexName)
+        private static string[] GetLocalColumns(TestServer server, string database, string table, string indexName)
         {
             using (var connection = IndexManager.CreateConnection(server.GetConnectionString(), database))
             {
-                return IndexManager.ReadLocalIndexes(connection, database).SingleOrDefault(x => x.IndexName == indexName)?.Columns;
+                return IndexManager.ReadLocalIndexes(connection, database).SingleOrDefault(x => x.TableName == table && x.IndexName == indexName)?.Columns;
             }
         }
 
@@ -41,30 +41,33 @@ namespace rentaTix.Tests
 
                 Assert.Equal(new[] { "Work", "WorkDef", "WorkM012" }, result.Item1.Select(x => x.DatabaseName));
                 Assert.Equal(1, result.Item1[0].IndexesCreated);
-                Assert.Equal(new[] { "Name" }, GetLocalColumns(server, "Work", "IX_Mandanten_Name"));
+                Assert.Equal(new[] { "Name" }, GetLocalColumns(server, "Work", "Mandanten", "IX_Mandanten_Name"));
                 Assert.Equal(1, result.Item1[1].IndexesOk);
                 IndexOptimizeResult mandant = result.Item1[2];
                 Assert.Equal(new[] { 0, 1, 1, 1 }, new[] { mandant.IndexesCreated, mandant.IndexSkiped, mandant.IndexesOk, mandant.IndexCreationsFailed });
-                Assert.Null(GetLocalColumns(server, "WorkM012", "IX_Rechnung_Datum"));
+                Assert.Null(GetLocalColumns(server, "WorkM012", "Rechnung", "IX_Rechnung_Datum"));
                 Assert.Contains("Index 'WorkM012.Artikel.IX_Artikel_Notiz' konnte nicht angelegt werden.", mandant.Messages);
                 Assert.Null(result.Item2);
             }
         }
 
         [Fact]
-        public void ReferenceIndexWithOtherColumnsIsRecreated()
+        public void ReferenceIndexWithOtherColumnsIsRecreatedOnItsOwnTable()
         {
             using (var server = new TestServer())
             {
                 server.CreateDatabases();
+                server.Execute("WorkM012", "CREATE TABLE Adressen (Nr int, Name nvarchar(100))");
+                server.Execute("WorkM012", "CREATE INDEX IX_Suche ON Adressen (Name)");
                 server.Execute("WorkM012", "CREATE TABLE Artikel (Nr int, Bezeichnung nvarchar(100), Preis int)");
-                server.Execute("WorkM012", "CREATE INDEX IX_Artikel_Bezeichnung ON Artikel (Bezeichnung, Preis)");
-                server.WriteReferenceIndexes(Reference(DbName.WorkM001, "Artikel", "IX_Artikel_Bezeichnung", "Bezeichnung"));
+                server.Execute("WorkM012", "CREATE INDEX IX_Suche ON Artikel (Bezeichnung, Preis)");
+                server.WriteReferenceIndexes(Reference(DbName.WorkM001, "Artikel", "IX_Suche", "Bezeichnung"));
 
                 IndexOptimizeResult mandant = IndexManager.OptimusPrime(server.GetConnectionString(), true, false).Item1[2];
 
                 Assert.Equal(new[] { 1, 0, 0 }, new[] { mandant.IndexexRecreated, mandant.IndexesCreated, mandant.IndexesOk });
-                Assert.Equal(new[] { "Bezeichnung" }, GetLocalColumns(server, "WorkM012", "IX_Artikel_Bezeichnung"));
+                Assert.Equal(new[] { "Bezeichnung" }, GetLocalColumns(server, "WorkM012", "Artikel", "IX_Suche"));
+                Assert.Equal(new[] { "Name" }, GetLocalColumns(server, "WorkM012", "Adressen", "IX_Suche"));
                 Assert.Empty(server.Errors);
             }
         }
@@ -83,7 +86,7 @@ namespace rentaTix.Tests
 
                 AnalyseIndex created = Assert.Single(first.CreatedIndexes);
                 Assert.Equal("WorkM012", created.Database);
-                Assert.Equal(new[] { "Konto", "Datum" }, GetLocalColumns(server, "WorkM012", created.IndexName));
+                Assert.Equal(new[] { "Konto", "Datum" }, GetLocalColumns(server, "WorkM012", created.TableName, created.IndexName));
                 Assert.Empty(second.CreatedIndexes);
                 Assert.Empty(server.Errors);
             }
