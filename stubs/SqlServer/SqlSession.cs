@@ -193,7 +193,7 @@ namespace SqlServerStub
                 }
 
                 // The included columns are kept as trailing key columns.
-                Command(target, "CREATE INDEX " + Quote(table + "." + indexName) + " ON " + Quote(table) + " (" + string.Join(", ", keyColumns.Concat(includedColumns).Select(Quote)) + ")").ExecuteNonQuery();
+                Command(target, "CREATE INDEX " + Quote(StoredIndexName(table, indexName)) + " ON " + Quote(table) + " (" + string.Join(", ", keyColumns.Concat(includedColumns).Select(Quote)) + ")").ExecuteNonQuery();
                 DropMissingIndexes(found, table);
             }
             return new Result();
@@ -209,7 +209,7 @@ namespace SqlServerStub
             {
                 throw new SqlError(3701, "Cannot drop the index '" + table + "." + indexName + "', because it does not exist or you do not have permission.");
             }
-            Command(connection, "DROP INDEX " + Quote(table + "." + indexName)).ExecuteNonQuery();
+            Command(connection, "DROP INDEX " + Quote(StoredIndexName(table, indexName))).ExecuteNonQuery();
             DropMissingIndexes(Database, table);
             return new Result();
         }
@@ -236,9 +236,17 @@ namespace SqlServerStub
             return new SqlError(1088, "Cannot find the object \"" + table + "\" because it does not exist or you do not have permissions.");
         }
 
+        /// <summary>
+        /// SQLite's index names are unique per database, SQL Server's per table.
+        /// </summary>
+        private static string StoredIndexName(string table, string indexName)
+        {
+            return table + "." + indexName;
+        }
+
         private static bool IndexExists(SqliteConnection target, string table, string indexName)
         {
-            return Command(target, "SELECT name FROM sqlite_master WHERE type = 'index' AND name = @i COLLATE NOCASE", new Dictionary<string, object>() { { "@i", table + "." + indexName } }).ExecuteScalar() != null;
+            return Command(target, "SELECT name FROM sqlite_master WHERE type = 'index' AND name = @i COLLATE NOCASE", new Dictionary<string, object>() { { "@i", StoredIndexName(table, indexName) } }).ExecuteScalar() != null;
         }
 
         /// <summary>
