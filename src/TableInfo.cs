@@ -16,10 +16,10 @@ namespace rentaTix
         public static List<TableInfo> Load(SqlConnection connection)
         {
             var result = new List<TableInfo>();
-            var mainToolsCommand = new SqlCommand("SELECT TABLE_CATALOG AS [Database], TABLE_NAME AS TableName FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE'", connection);
+            var command = new SqlCommand("SELECT TABLE_CATALOG AS [Database], TABLE_NAME AS TableName FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE'", connection);
 
 
-            using (SqlDataReader reader = mainToolsCommand.ExecuteReader())
+            using (SqlDataReader reader = command.ExecuteReader())
             {
                 if (reader.HasRows)
                 {
