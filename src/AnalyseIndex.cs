@@ -62,7 +62,7 @@ namespace rentaTix
 
         private static string QuoteIdentifiers(IEnumerable<string> names)
         {
-            return string.Join(", ", names.Select(x => "[" + x.Replace("]", "]]") + "]"));
+            return string.Join(", ", names.Select(GroupedIndex.QuoteIdentifier));
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace rentaTix
         /// </summary>
         public void Create(SqlConnection connection)
         {
-            string sql = "CREATE INDEX " + QuoteIdentifiers(new[] { IndexName }) + " ON " + statement + " (" + QuoteIdentifiers(keyColumns) + ")";
+            string sql = "CREATE INDEX " + GroupedIndex.QuoteIdentifier(IndexName) + " ON " + statement + " (" + QuoteIdentifiers(keyColumns) + ")";
             if (includedColumns.Count > 0)
             {
                 sql += " INCLUDE (" + QuoteIdentifiers(includedColumns) + ")";

@@ -14,7 +14,7 @@ namespace rentaTix
         /// Doubles every ']' so that a name cannot end the bracketed identifier early. Null becomes
         /// the empty identifier "[]".
         /// </summary>
-        private static string QuoteIdentifier(string name)
+        internal static string QuoteIdentifier(string name)
         {
             return "[" + (name ?? "").Replace("]", "]]") + "]";
         }
