@@ -83,10 +83,15 @@ namespace SqlServerStub
 
         private void Use(string name)
         {
-            string found = instance.FindDatabase(name) ?? throw new SqlError(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+            string found = FindDatabase(name);
             connection?.Dispose();
             connection = instance.Open(found);
             Database = found;
+        }
+
+        private string FindDatabase(string name)
+        {
+            return instance.FindDatabase(name) ?? throw new SqlError(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
         }
 
         private static string Unquote(string name)
@@ -171,7 +176,7 @@ namespace SqlServerStub
                 throw NoObject(table);
             }
 
-            string found = instance.FindDatabase(database) ?? throw new SqlError(911, "Database '" + database + "' does not exist. Make sure that the name is entered correctly.");
+            string found = FindDatabase(database);
             using (SqliteConnection target = instance.Open(found))
             {
                 Dictionary<string, string> columns = GetColumns(target, table);
